@@ -1,0 +1,60 @@
+using System;
+
+namespace Online.Protocol;
+
+/// <summary>Whether a host rule is the host's to set or each client's.</summary>
+public enum RuleReach
+{
+    /// <summary>Set by the host.</summary>
+    Host,
+
+    /// <summary>Set by each client.</summary>
+    Client,
+}
+
+/// <summary>The shape of a host rule's value.</summary>
+public enum RuleKind
+{
+    /// <summary>A flag word.</summary>
+    Hex,
+
+    /// <summary>A number within the rule's range.</summary>
+    Number,
+
+    /// <summary>A value that reads 0 when nothing was sent, and otherwise lies within the rule's
+    /// range.</summary>
+    Delay,
+}
+
+/// <summary>One editable host rule.</summary>
+/// <param name="Name">The stable machine name: part of the client's storage key.</param>
+/// <param name="Label">The wording shown for the rule.</param>
+/// <param name="Reach">Whether the host answers this rule or the client does.</param>
+/// <param name="Kind">The rule's value shape.</param>
+/// <param name="Least">The smallest value the rule takes.</param>
+/// <param name="Most">The largest value the rule takes.</param>
+/// <param name="Step">The multiple the values step in, counted from <paramref name="Least"/>.</param>
+/// <param name="Default">The value the rule starts at.</param>
+public sealed record HostRule(
+    string Name,
+    string Label,
+    RuleReach Reach,
+    RuleKind Kind,
+    int Least = 0,
+    int Most = 0,
+    int Step = 1,
+    int Default = 0)
+{
+    /// <summary>Whether the rule takes this exact value. This is true even at zero for a <see cref="RuleKind.Delay"/>
+    /// rule, where zero means nothing was sent.</summary>
+    public bool Takes(int value) =>
+        Kind == RuleKind.Delay && value == 0 || value >= Least && value <= Most && (value - Least) % Step == 0;
+
+    /// <summary>The value the rule holds when offered <paramref name="value"/>. A <see cref="RuleKind.Delay"/>
+    /// rule holds 0 for a value below its floor. Any other value is clamped to the range and rounded to the
+    /// nearest <see cref="HostRule.Step"/>.</summary>
+    public int Kept(int value) =>
+        Kind == RuleKind.Delay && value < Least
+            ? 0
+            : Math.Min(Most, Least + ((Math.Clamp(value, Least, Most) - Least + Step / 2) / Step * Step));
+}
