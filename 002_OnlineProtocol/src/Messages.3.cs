@@ -1,7 +1,28 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace Online.Protocol;
+
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "type")]
+[JsonDerivedType(typeof(MeasureRelays), "measureRelays")]
+[JsonDerivedType(typeof(MatchStart), "matchStart")]
+[JsonDerivedType(typeof(Requeued), "requeued")]
+[JsonDerivedType(typeof(QuickPlayEnded), "quickPlayEnded")]
+[JsonDerivedType(typeof(CourseVote), "courseVote")]
+[JsonDerivedType(typeof(CourseVotes), "courseVotes")]
+[JsonDerivedType(typeof(ChooseMachine), "chooseMachine")]
+[JsonDerivedType(typeof(CourseChosen), "courseChosen")]
+[JsonDerivedType(typeof(ErrorMessage), "error")]
+[JsonDerivedType(typeof(LinkPing), "ping")]
+[JsonDerivedType(typeof(LiveRace), "liveRace")]
+[JsonDerivedType(typeof(RaceDesynced), "raceDesynced")]
+[JsonDerivedType(typeof(WatchStart), "watchStart")]
+[JsonDerivedType(typeof(LobbyState), "lobby")]
+[JsonDerivedType(typeof(LeftLobby), "leftLobby")]
+[JsonDerivedType(typeof(ChatMessage), "chat")]
+[JsonDerivedType(typeof(RecentNotices), "notices")]
+public abstract record ServerMessage;
 
 /// <summary>
 /// Not a ServerMessage, unlike the records below.

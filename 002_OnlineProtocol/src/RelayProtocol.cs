@@ -1,6 +1,19 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace Online.Protocol;
+
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "type")]
+[JsonDerivedType(typeof(RelayHello), "hello")]
+[JsonDerivedType(typeof(RelayWelcome), "welcome")]
+[JsonDerivedType(typeof(RelayRefused), "refused")]
+[JsonDerivedType(typeof(CreateRace), "createRace")]
+[JsonDerivedType(typeof(RelayStatus), "status")]
+[JsonDerivedType(typeof(EndRelayRace), "endRace")]
+[JsonDerivedType(typeof(EndRelaySeat), "endSeat")]
+[JsonDerivedType(typeof(AddRelaySpectator), "addSpectator")]
+[JsonDerivedType(typeof(SeatDesynced), "seatDesynced")]
+public abstract record RelayControlMessage;
 
 /// <summary>
 /// Sent by a relay to introduce itself; it is answered with RelayWelcome or RelayRefused. MaxRaces
