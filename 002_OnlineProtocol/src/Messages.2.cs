@@ -53,3 +53,7 @@ public sealed record SetName(string Name) : ClientMessage;
 public sealed record VoteStart(bool Yes) : ClientMessage;
 public sealed record VoteCpuFill(bool Yes) : ClientMessage;
 public sealed record RelayLatency(string MatchId, IReadOnlyList<RelayRtt> Results) : ClientMessage;
+public sealed record VoteCourse(string MatchId, int Course) : ClientMessage;
+public sealed record MachineChoice(string MatchId, int Machine) : ClientMessage;
+public sealed record RaceOver(string MatchId) : ClientMessage;
+public sealed record RaceReport(string MatchId, RaceSnapshot Snapshot) : ClientMessage;
