@@ -2,30 +2,6 @@ using System;
 
 namespace Online.Protocol;
 
-/// <summary>Whether a host rule is the host's to set or each client's.</summary>
-public enum RuleReach
-{
-    /// <summary>Set by the host.</summary>
-    Host,
-
-    /// <summary>Set by each client.</summary>
-    Client,
-}
-
-/// <summary>The shape of a host rule's value.</summary>
-public enum RuleKind
-{
-    /// <summary>A flag word.</summary>
-    Hex,
-
-    /// <summary>A number within the rule's range.</summary>
-    Number,
-
-    /// <summary>A value that reads 0 when nothing was sent, and otherwise lies within the rule's
-    /// range.</summary>
-    Delay,
-}
-
 /// <summary>One editable host rule.</summary>
 /// <param name="Name">The stable machine name: part of the client's storage key.</param>
 /// <param name="Label">The wording shown for the rule.</param>

@@ -136,7 +136,7 @@ public static class GmaReader
             }
             meshes.Add(mesh);
         }
-        return new GmaModel(name, radiusCenter, radius, materials.MoveToImmutable(), meshes.MoveToImmutable());
+        return new GmaModel(name, radiusCenter, radius, materials.MoveToImmutable(), meshes.MoveToImmutable(), null);
     }
 
     private static GmaMesh? ReadMesh(BigEndianReader reader, bool is16Bit, bool isTranslucent, out string? unsupported)

@@ -188,13 +188,14 @@ public static class GxTextureEncoder
     /// <summary>Reads one pixel of the source image.</summary>
     private readonly ref struct Source(ReadOnlySpan<byte> rgba, int width, int height)
     {
+        private readonly ReadOnlySpan<byte> _rgba = rgba;
         public int Width { get; } = width;
         public int Height { get; } = height;
 
         public (byte R, byte G, byte B, byte A) Get(int x, int y)
         {
             int i = (y * Width + x) * 4;
-            return (rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]);
+            return (_rgba[i], _rgba[i + 1], _rgba[i + 2], _rgba[i + 3]);
         }
     }
 }
