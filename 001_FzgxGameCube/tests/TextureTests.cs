@@ -29,8 +29,10 @@ public class TextureTests
         byte[] rgba = new byte[width * height * 4];
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
-                (rgba[(y * width + x) * 4], rgba[(y * width + x) * 4 + 1], rgba[(y * width + x) * 4 + 2],
-                    rgba[(y * width + x) * 4 + 3]) = colour(x, y);
+            {
+                int i = (y * width + x) * 4;
+                (rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]) = colour(x, y);
+            }
         return rgba;
     }
 
