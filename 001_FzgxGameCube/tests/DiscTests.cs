@@ -91,6 +91,13 @@ public class DiscTests : IDisposable
         Assert.Equal("Test Disc", disc.Title);
         Assert.Equal("abc"u8.ToArray(), disc.ReadFile("readme.txt"));
         Assert.False(File.Exists(back + ".converting"));
+
+        // A cancelled conversion stops the tool, which then writes no partial file.
+        string cancelled = Path.Combine(_folder, "cancelled.iso");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new DolphinToolConverter(Tool).ConvertAsync(rvz, cancelled, new CancellationToken(canceled: true)));
+        await Task.Delay(1000);
+        Assert.False(File.Exists(cancelled + ".converting"));
     }
 
     [Fact]

@@ -5,7 +5,7 @@ namespace Online.Protocol;
 /// <summary>One editable host rule.</summary>
 /// <param name="Name">The stable machine name: part of the client's storage key.</param>
 /// <param name="Label">The wording shown for the rule.</param>
-/// <param name="Reach">Whether the host answers this rule or the client does.</param>
+/// <param name="Reach">How far the rule reaches: one racer alone, the racers together, or the server.</param>
 /// <param name="Kind">The rule's value shape.</param>
 /// <param name="Least">The smallest value the rule takes.</param>
 /// <param name="Most">The largest value the rule takes.</param>

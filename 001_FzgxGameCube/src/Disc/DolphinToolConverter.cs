@@ -73,7 +73,18 @@ public sealed class DolphinToolConverter
         // the tool.
         Task<string> errors = process.StandardError.ReadToEndAsync(cancellationToken);
         Task<string> messages = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled conversion stops the tool, so it cannot go on writing the partial file.
+            process.Kill(entireProcessTree: true);
+            process.WaitForExit();
+            File.Delete(partialFile);
+            throw;
+        }
         // A zero exit code without an output file is also treated as failure; the error text is
         // stderr followed by stdout.
         if (process.ExitCode != 0 || !File.Exists(partialFile))

@@ -60,7 +60,19 @@ public sealed class GcmDisc : IDisposable
     }
 
     public static GcmDisc Open(string path)
-        => new(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536));
+    {
+        FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
+        try
+        {
+            return new(stream);
+        }
+        catch
+        {
+            // A file that is not a disc image is closed at once rather than at finalization.
+            stream.Dispose();
+            throw;
+        }
+    }
 
     public string GameId { get; }
     public string Title { get; }
