@@ -15,16 +15,16 @@ public static class RelayKeys
     /// <summary>SHA-1 over the label and the big-endian token; the digest's first eight bytes, big-endian.</summary>
     public static ulong Of(ulong token)
     {
-        Span<byte> Input = stackalloc byte[Label.Length + 8];
-        Label.CopyTo(Input);
+        Span<byte> input = stackalloc byte[Label.Length + 8];
+        Label.CopyTo(input);
         // The token goes in big-endian right after the label, so the hashed input is always the
         // label length plus eight bytes.
-        BinaryPrimitives.WriteUInt64BigEndian(Input[Label.Length..], token);
-        Span<byte> Digest = stackalloc byte[20];
-        SHA1.HashData(Input, Digest);
+        BinaryPrimitives.WriteUInt64BigEndian(input[Label.Length..], token);
+        Span<byte> digest = stackalloc byte[SHA1.HashSizeInBytes];
+        SHA1.HashData(input, digest);
         // Only the first eight of SHA-1's twenty digest bytes form the key, read big-endian so
         // every platform derives the same value for a token.
-        return BinaryPrimitives.ReadUInt64BigEndian(Digest);
+        return BinaryPrimitives.ReadUInt64BigEndian(digest);
     }
 }
 

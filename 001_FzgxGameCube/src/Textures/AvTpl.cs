@@ -50,7 +50,7 @@ public sealed class AvTpl
             ushort width = reader.ReadUInt16();
             ushort height = reader.ReadUInt16();
             ushort mipmaps = reader.ReadUInt16();
-            ushort check4 = reader.ReadUInt16();
+            ushort check = reader.ReadUInt16();
 
             // An all-zero entry is kept as an empty placeholder so later indices do not shift; its
             // check value and format are not validated.
@@ -62,9 +62,9 @@ public sealed class AvTpl
 
             // The check value is tested before the format and size, so a misaligned or corrupt
             // header reports the check first.
-            if (check4 != EntryCheck)
+            if (check != EntryCheck)
                 throw new InvalidDataException(
-                    $"Texture {i}: header check is 0x{check4:X4}, expected 0x{EntryCheck:X4}.");
+                    $"Texture {i}: header check is 0x{check:X4}, expected 0x{EntryCheck:X4}.");
             if (!Enum.IsDefined<GxTextureFormat>((GxTextureFormat)format) || width == 0 || height == 0 || mipmaps == 0)
                 throw new InvalidDataException($"Texture {i}: invalid format {format} or size {width}x{height}x{mipmaps}.");
 
