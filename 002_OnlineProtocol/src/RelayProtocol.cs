@@ -71,7 +71,7 @@ public static class RelayProtocol
     /// <summary>The dialect byte if data is a packet from a different
     /// protocol generation (any other version); null if ours or unrelated.</summary>
     public static byte? ForeignVersion(ReadOnlySpan<byte> data)
-        => data.Length >= 4 && data[0] == 'F' && data[1] == 'Z' && data[2] != Version ? data[2] : null;
+        => data.Length >= HeaderSize && data[0] == 'F' && data[1] == 'Z' && data[2] != Version ? data[2] : null;
 
     public static RelayPacket? Decode(ReadOnlySpan<byte> data)
     {
@@ -95,33 +95,33 @@ public static class RelayProtocol
         {
             return type switch
             {
-                PacketType.Ping when data.Length is 12 or 20 =>
-                    data.Length == 12 ? new Ping(R32(data, 0), RI64(data, 4)) : new Ping(R32(data, 0), RI64(data, 4), R64(data, 12)),
-                PacketType.Pong when data.Length == 12 =>
+                PacketType.Ping when data.Length is GameFacts.Wire.LenPing or GameFacts.Wire.LenPing + KeySize =>
+                    data.Length == GameFacts.Wire.LenPing ? new Ping(R32(data, 0), RI64(data, 4)) : new Ping(R32(data, 0), RI64(data, 4), R64(data, 12)),
+                PacketType.Pong when data.Length == GameFacts.Wire.LenPong =>
                     new Pong(R32(data, 0), RI64(data, 4), Key: key),
-                PacketType.Pong when data.Length == 16 =>
+                PacketType.Pong when data.Length == GameFacts.Wire.LenPongTimed =>
                     new Pong(R32(data, 0), RI64(data, 4), R32(data, 12), key),
-                PacketType.Join when data.Length == 8 =>
+                PacketType.Join when data.Length == GameFacts.Wire.LenJoin =>
                     new Join(R64(data, 0)),
-                PacketType.Joined when data.Length == 22 =>
+                PacketType.Joined when data.Length == GameFacts.Wire.LenJoined =>
                     new Joined(R32(data, 0), data[4], R32(data, 5), R64(data, 9), data[17], R32(data, 18), key),
-                PacketType.Ready when data.Length == 16 =>
+                PacketType.Ready when data.Length == GameFacts.Wire.LenReady =>
                     new Ready(R64(data, 0), R64(data, 8)),
-                PacketType.Go when data.Length == 8 =>
+                PacketType.Go when data.Length == GameFacts.Wire.LenGo =>
                     new Go(R32(data, 0), R32(data, 4), key),
-                PacketType.Input when data.Length >= 25 && data.Length == 25 + data[24] * RecordSize =>
+                PacketType.Input when data.Length >= GameFacts.Wire.LenInputHead && data.Length == GameFacts.Wire.LenInputHead + data[24] * RecordSize =>
                     new InputPacket(R64(data, 0), R32(data, 16), R32(data, 20), data[24], data[25..].ToArray(), R64(data, 8)),
-                PacketType.Official when data.Length >= 9 =>
+                PacketType.Official when data.Length >= GameFacts.Wire.LenOfficialHead =>
                     DecodeOfficial(data, key),
-                PacketType.Checksum when data.Length == 24 =>
+                PacketType.Checksum when data.Length == GameFacts.Wire.LenChecksum =>
                     new ChecksumPacket(R64(data, 0), R32(data, 16), R32(data, 20), R64(data, 8)),
-                PacketType.Desync when data.Length == 4 =>
+                PacketType.Desync when data.Length == GameFacts.Wire.LenDesync =>
                     new Desync(R32(data, 0), key),
-                PacketType.SeatLeft when data.Length == 1 =>
+                PacketType.SeatLeft when data.Length == GameFacts.Wire.LenSeatLeft =>
                     new SeatLeft(data[0], key),
-                PacketType.SeatBack when data.Length == 5 =>
+                PacketType.SeatBack when data.Length == GameFacts.Wire.LenSeatBack =>
                     new SeatBack(data[0], R32(data, 1), key),
-                PacketType.Over when data.Length == 20 =>
+                PacketType.Over when data.Length == GameFacts.Wire.LenOver =>
                     new Over(R64(data, 0), R32(data, 16), R64(data, 8)),
                 _ => null,
             };
@@ -143,7 +143,7 @@ public static class RelayProtocol
         int frames = data[4]; var seats = R32(data, 5);
         // Each frame holds one record per set bit of the seat mask. Example: 2 frames, mask 0b1011
         // (3 seats) gives 9 + 2*3*6 = 45 bytes.
-        var expected = 9 + frames * SeatCount(seats) * RecordSize;
+        var expected = GameFacts.Wire.LenOfficialHead + frames * SeatCount(seats) * RecordSize;
         return data.Length == expected
             ? new OfficialPacket(R32(data, 0), frames, seats, data[9..].ToArray(), key)
             : null;

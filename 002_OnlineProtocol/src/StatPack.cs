@@ -92,8 +92,8 @@ public sealed class StatPack
         if (kept.Length == 0) return (null!, "The pack holds no value.");
         // Block 240 holds the constants. It is above every car data block (0-115), so after
         // sorting the constants come last, as Bytes and the wire expect.
-        var constants = kept.Where(e => e.Block == 240).ToArray();
-        var settings = kept.Where(e => e.Block != 240).ToArray();
+        var constants = kept.Where(e => e.Block == StatPackConstants.Block).ToArray();
+        var settings = kept.Where(e => e.Block != StatPackConstants.Block).ToArray();
         // The sort puts a repeated slot right after its twin, so comparing neighbours finds every
         // duplicate.
         for (int i = 1; i < constants.Length; i++)
@@ -101,7 +101,7 @@ public sealed class StatPack
             {
                 int slot = constants[i].At;
                 // Only slots 0 to 4 have names to show; any other slot is reported by number.
-                string which = slot is >= 0 and < 5 ? StatPackConstants.All[slot].Name : $"of slot {slot}";
+                string which = slot is >= 0 and < StatPackConstants.SlotCount ? StatPackConstants.All[slot].Name : $"of slot {slot}";
                 return (null!, $"The constant {which} is there twice.");
             }
 
@@ -111,7 +111,7 @@ public sealed class StatPack
         for (int i = 0; i < settings.Length; i++)
         {
             (int block, int at, uint value) = settings[i];
-            if (block is < 0 or >= 116) return (null!, $"Block {block} is none of the car data's 116.");
+            if (block is < 0 or >= StatPackRules.Blocks) return (null!, $"Block {block} is none of the car data's 116.");
             string blockName = StatPackRules.BlockName(block);
             if (at == 0) return (null!, $"{blockName}: word 0 is the place of its name, and a pack changes no name.");
 
@@ -204,7 +204,7 @@ public sealed class StatPack
         const int bytesEach = 6;
         // The buffer holds the largest pack that can exist: 5104 car data words plus every
         // constant slot, six bytes each.
-        byte[] bytes = new byte[(5104 + StatPackConstants.Slots) * bytesEach];
+        byte[] bytes = new byte[(StatPackRules.MostEntries + StatPackConstants.Slots) * bytesEach];
         string? text = wire.Values;
         // Text longer than the base64 form of a full buffer is refused before decoding. Six bytes
         // encode to 8 characters.

@@ -15,7 +15,7 @@ public sealed record StatConstant(int Slot, string Name, StatConstantKind Kind, 
 /// </summary>
 public static class StatPackConstants
 {
-    /// <summary>The size of the constants block.</summary>
+    /// <summary>The block a pack's constants are given under, above every block of the car data.</summary>
     public const int Block = 240;
 
     /// <summary>How many constant slots there are.</summary>
