@@ -17,12 +17,12 @@ public static class CourseNames
     /// <summary>The story chapter a course id names (1 for the first, through nine), or <c>null</c> beyond the
     /// set.</summary>
     public static int? StoryChapter(int course) =>
-        course is >= FirstStoryStage and < FirstStoryStage + CourseNames.StoryChapters ? course - FirstStoryStage + 1 : null;
+        course is >= FirstStoryStage and < FirstStoryStage + StoryChapters ? course - FirstStoryStage + 1 : null;
 
     /// <summary>What an id names: the table's name when it carries one, else its story chapter, else the
     /// id.</summary>
     public static string Name(int course) =>
-        CourseNames.Names.TryGetValue(course, out var name)
+        Names.TryGetValue(course, out var name)
             ? name
             : StoryChapter(course) is { } chapter
                 ? string.Create(CultureInfo.InvariantCulture, $"Story: Chapter {chapter}")

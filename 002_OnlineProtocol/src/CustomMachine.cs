@@ -29,11 +29,11 @@ public sealed record CustomMachine(int Body, int Cockpit, int Booster, int Pilot
     {
         // The checks run in order, and the first failure is the only one reported. Each part range
         // is half-open, so 25 fails as a body but passes as a cockpit.
-        if (Body is < Bodies or >= CustomMachine.Cockpits) return "the body is not one of the 25 bodies (0-24)";
-        if (Cockpit is < CustomMachine.Cockpits or >= Boosters) return "the cockpit is not one of the 25 cockpits (25-49)";
+        if (Body is < Bodies or >= Cockpits) return "the body is not one of the 25 bodies (0-24)";
+        if (Cockpit is < Cockpits or >= Boosters) return "the cockpit is not one of the 25 cockpits (25-49)";
         if (Booster is < Boosters or >= Parts) return "the booster is not one of the 25 boosters (50-74)";
         // The pilot bound is inclusive, which makes 0-40 the 41 accepted pilots.
-        if (Pilot is < 0 or > CustomMachine.LastPilot) return "the pilot is not one of the 41 (0-40)";
+        if (Pilot is < 0 or > LastPilot) return "the pilot is not one of the 41 (0-40)";
         // A null list passes. A list of any length other than three fails, and that includes an
         // empty list. In a three-colour list, 0 passes, 0x12345601 passes, and 0x12345602 fails
         // because only the lowest byte is compared with 1.

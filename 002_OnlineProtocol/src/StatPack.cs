@@ -42,7 +42,7 @@ public sealed class StatPack
         Author = author;
         // The fingerprint is computed once from the sorted arrays, so it must be set after every
         // set it hashes.
-        Fingerprint = StatPack.FingerprintOf(Bytes());
+        Fingerprint = FingerprintOf(Bytes());
     }
 
     public string Name { get; }
@@ -69,7 +69,7 @@ public sealed class StatPack
     /// inside but not at either end.
     /// </summary>
     public static bool IsName(string? name) =>
-        name is not null && name.Length is >= 1 and <= StatPack.MostName
+        name is not null && name.Length is >= 1 and <= MostName
         && name[0] != ' ' && name[^1] != ' '
         && name.All(c => c is >= ' ' and <= '~');
 
@@ -80,11 +80,11 @@ public sealed class StatPack
         string name, IEnumerable<StatEntry> entries, string? author = null)
     {
         ArgumentNullException.ThrowIfNull(entries);
-        if (!StatPack.IsName(name))
-            return (null!, $"A pack's name is 1 to {StatPack.MostName} characters of plain ASCII, without a space at either end.");
+        if (!IsName(name))
+            return (null!, $"A pack's name is 1 to {MostName} characters of plain ASCII, without a space at either end.");
 
-        if (author is not null && !StatPack.IsName(author))
-            return (null!, $"A pack's author is 1 to {StatPack.MostName} characters of plain ASCII, without a space at either end.");
+        if (author is not null && !IsName(author))
+            return (null!, $"A pack's author is 1 to {MostName} characters of plain ASCII, without a space at either end.");
 
         // Sorted by address, so two spins of a pack's bytes hash alike. Every constant's entry
         // sorts after entries 0 through 115 of the car data, whatever block it is for.
@@ -138,12 +138,10 @@ public sealed class StatPack
     {
         get
         {
-            var words = new List<string>();
-            words.AddRange(from e in Entries
-                          let caution = StatPackRules.Caution(e.Block, e.At, e.Bits)
-                          where caution is not null
-                          select $"{StatPackRules.BlockName(e.Block)} {StatPackRules.WordName(e.At)} {caution}.");
-            return [.. words];
+            return [.. from e in Entries
+                       let caution = StatPackRules.Caution(e.Block, e.At, e.Bits)
+                       where caution is not null
+                       select $"{StatPackRules.BlockName(e.Block)} {StatPackRules.WordName(e.At)} {caution}."];
         }
     }
 
@@ -228,7 +226,7 @@ public sealed class StatPack
                 return (null!, $"The pack's entry {i} is out of order.");
         }
 
-        (StatPack pack, string why) = StatPack.Of(wire.Name, entries);
+        (StatPack pack, string why) = Of(wire.Name, entries);
         // The fingerprint is recomputed from the values; a pack that claims a different one is
         // refused even though its values pass every check.
         return pack is not null && !string.Equals(pack.Fingerprint, wire.Fingerprint, StringComparison.Ordinal)
