@@ -21,8 +21,8 @@ public sealed class WordList
 
     /// A list with no terms.
     public static WordList Empty { get; } = new(
-        System.Array.Empty<string>(),
-        System.Array.Empty<string>());
+        Array.Empty<string>(),
+        Array.Empty<string>());
     /// <summary>
     /// Null only when the list has no terms; `First` and `Find` then report nothing.
     /// </summary>
@@ -81,7 +81,7 @@ public sealed class WordList
     /// remembered in `Rejected` while the rest of the file is still read.
     public static WordList Parse(string text)
     {
-        System.ArgumentNullException.ThrowIfNull(text);
+        ArgumentNullException.ThrowIfNull(text);
         var terms = new List<string>();
         var rejected = new List<string>();
         foreach (string raw in text.Split('\n'))
@@ -116,7 +116,7 @@ public sealed class WordList
 
     /// A list of the given terms, with nothing remembered as refused.
     public static WordList Of(IEnumerable<string> terms) =>
-        new(terms.Select(Term).Distinct().ToArray(), System.Array.Empty<string>());
+        new(terms.Select(Term).Distinct().ToArray(), Array.Empty<string>());
 
     /// A term written the way the list keeps it: trimmed, lower case, one space between words.
     /// Stars stay.
@@ -166,14 +166,14 @@ public sealed class WordList
     {
         var t = Term(term);
         // `With` doesn't run `Problem`, so a term it adds is only as sound as the caller made it.
-        return Terms.Contains(t) ? this : new(Terms.Concat(new[] { t }).ToArray(), System.Array.Empty<string>());
+        return Terms.Contains(t) ? this : new(Terms.Concat(new[] { t }).ToArray(), Array.Empty<string>());
     }
 
     /// The list with this term taken out, whether or not it was there.
     public WordList Without(string term)
     {
         var t = Term(term);
-        return new(Terms.Where(x => x != t).ToList(), System.Array.Empty<string>());
+        return new(Terms.Where(x => x != t).ToList(), Array.Empty<string>());
     }
 
     /// Every term on its own line followed by a newline, `heading` put first when given with each
