@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Numerics;
 
 namespace Fzgx.GameCube.Models;
@@ -10,7 +11,7 @@ public readonly record struct GmaVertex(Vector3 Position, Vector3 Normal, uint C
 
 public readonly record struct GmaMaterial(int TextureIndex);
 
-public sealed record GmaMesh(int MaterialIndex, bool IsTranslucent, bool IsTwoSided, System.Collections.Immutable.ImmutableArray<GmaVertex> Vertices, System.Collections.Immutable.ImmutableArray<int> Indices)
+public sealed record GmaMesh(int MaterialIndex, bool IsTranslucent, bool IsTwoSided, ImmutableArray<GmaVertex> Vertices, ImmutableArray<int> Indices)
 {
     /// <summary>
     /// Negative infinity lets every triangle pass the facing test, so this totals all triangles.
@@ -40,4 +41,4 @@ public sealed record GmaMesh(int MaterialIndex, bool IsTranslucent, bool IsTwoSi
     }
 }
 
-public sealed record GmaModel(string Name, Vector3 BoundingCenter, float BoundingRadius, System.Collections.Immutable.ImmutableArray<GmaMaterial> Materials, System.Collections.Immutable.ImmutableArray<GmaMesh> Meshes, string? UnsupportedReason);
+public sealed record GmaModel(string Name, Vector3 BoundingCenter, float BoundingRadius, ImmutableArray<GmaMaterial> Materials, ImmutableArray<GmaMesh> Meshes, string? UnsupportedReason);
