@@ -36,7 +36,7 @@ public sealed record SettingRange(int Low, int High)
 
     /// <summary>How it reads back. One number on its own.</summary>
     [JsonIgnore]
-    public string Text => IsFixed ? N(Low) : N(Low) + "-" + N(High);
+    public string Text => IsFixed ? Invariant(Low) : Invariant(Low) + "-" + Invariant(High);
 
     /// <summary>
     /// Parses "choose", a number, or "low-high". Null for anything else, or for a range that
@@ -61,7 +61,7 @@ public sealed record SettingRange(int Low, int High)
         return range.IsSound ? range : null;
     }
 
-    private static string N(int v) => v.ToString(CultureInfo.InvariantCulture);
+    private static string Invariant(int v) => v.ToString(CultureInfo.InvariantCulture);
 
     public static string Taken { get; } = "0 to 100, a range LOW-HIGH inside it (80-100), or choose";
 }
