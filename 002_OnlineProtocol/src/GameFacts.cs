@@ -59,7 +59,7 @@ public static class GameFacts
         public const byte StatFormat = 1;
 
         /// <summary>
-        /// The size of a constant block.
+        /// The block a pack's constants are given under.
         /// </summary>
         public const byte ConstBlock = 240;
 

@@ -2,6 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Online.Protocol;
 
-/// <summary>Everyone's lockstep state. <see cref="RaceSnapshot.RaceTime"/> is the shared clock;
-/// <see cref="RaceSnapshot.Players"/> is indexed by seat.</summary>
+/// <summary>Everyone's lockstep state. <see cref="RaceSnapshot.Frame"/> is the shared clock;
+/// <see cref="RaceSnapshot.Racers"/> is indexed by seat.</summary>
 public sealed record LiveRace(string MatchId, RaceSnapshot Snapshot) : ServerMessage;
